@@ -14,7 +14,7 @@ namespace ChestSorter;
 // packed toward the top-left. Partial stacks of the same item are merged on the way (3 items of 20 wood become one of 60).
 //
 // A chest is only sorted by the owner of its ZDO, and only while its inventory matches the items stored on that ZDO.
-public class Plugin : FentetorModule
+public partial class Plugin : FentetorModule
 {
     private static ConfigEntry<bool> _onOpen = null!;
     private static ConfigEntry<bool> _onClose = null!;
@@ -79,6 +79,7 @@ public class Plugin : FentetorModule
             // parameter must keep the name AfterStore uses for its own.
             ModuleHarmony.Patch(after, postfix: new HarmonyMethod(typeof(Plugin), nameof(AfterStoreNearby)));
         }
+        PatchStoreNearby(ModuleHarmony);
     }
 
     // ---- opening -------------------------------------------------------------------------------------------------

@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using FentetorCore;
-using FentetorUtils;
 using HarmonyLib;
 using System;
 using System.Globalization;
