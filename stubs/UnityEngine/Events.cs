@@ -1,0 +1,58 @@
+// Stand-in for the Unity engine: UnityEvent and UnityAction (namespace UnityEngine.Events).
+// RemoveListener matches delegates by value (target and method), so a new delegate made from the
+// same method group removes the one added earlier.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    // [Serializable], so Instantiate gives a copy a new event with the same listeners.
+    [Serializable]
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> m_calls = new List<UnityAction>();
+
+        public void AddListener(UnityAction call)
+        {
+            m_calls.Add(call);
+        }
+
+        public void RemoveListener(UnityAction call)
+        {
+            m_calls.RemoveAll(c => c.Equals(call));
+        }
+
+        // Over a copy, so a listener may add or remove listeners.
+        public void Invoke()
+        {
+            foreach (UnityAction call in m_calls.ToArray())
+                call();
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0>
+    {
+        private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call)
+        {
+            m_calls.Add(call);
+        }
+
+        public void RemoveListener(UnityAction<T0> call)
+        {
+            m_calls.RemoveAll(c => c.Equals(call));
+        }
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (UnityAction<T0> call in m_calls.ToArray())
+                call(arg0);
+        }
+    }
+}
