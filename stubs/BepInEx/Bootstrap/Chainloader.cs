@@ -29,8 +29,11 @@ namespace BepInEx.Bootstrap
             PluginInfos.Clear();
             ManagerObject = new GameObject("BepInEx_Manager");
 
-            // ---- Marking the game as modded goes here (the coordinator fills it in: a flag on
-            // ---- the game, set by reflection), before any plug-in's Awake runs.
+            // The game's loader pack marks the game as modded (the game then grants no achievements)
+            // before any plug-in's Awake runs; the game is reached by name, as the loader does not
+            // reference it.
+            Type.GetType("Game, assembly_valheim")?.GetField("isModded", BindingFlags.Public | BindingFlags.Static)
+                ?.SetValue(null, true);
 
             var found = new List<PluginInfo>();
             foreach (string path in assemblyPaths)
