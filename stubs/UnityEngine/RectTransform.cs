@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: RectTransform with Unity's anchor math, the overlay Canvas and
 // RectTransformUtility. The screen is 1920 x 1080; a root Canvas in ScreenSpaceOverlay spans it,
-// so world units are screen pixels. Cameras are a type only: the stand-in has overlay canvases.
+// so world units are screen pixels. Cameras only keep their settings: the stand-in has overlay canvases.
 using System;
 
 namespace UnityEngine
@@ -154,9 +154,12 @@ namespace UnityEngine
         ScreenSpaceOverlay,
     }
 
-    // A type only: the stand-in's canvases are screen-space overlays, which use no camera.
+    // The stand-in's canvases are screen-space overlays, which use no camera; a camera only keeps
+    // the settings the game gives it.
     public sealed class Camera : Behaviour
     {
+        /// <summary>How near to the camera things are still drawn.</summary>
+        public float nearClipPlane { get; set; } = 0.3f;
     }
 
     public sealed class Canvas : Behaviour

@@ -251,6 +251,7 @@ namespace UnityEngine
     {
         private static float _time;
         private static float _unscaledTime;
+        private static float _deltaTime;
         private static int _frameCount;
 
         /// <summary>Game time, in seconds.</summary>
@@ -261,9 +262,13 @@ namespace UnityEngine
 
         public static int frameCount => _frameCount;
 
+        /// <summary>The length of the frame that runs, in seconds (what StandIn.Frame was given).</summary>
+        public static float deltaTime => _deltaTime;
+
         internal static void Advance(float deltaTime)
         {
             _frameCount++;
+            _deltaTime = deltaTime;
             _time += deltaTime;
             _unscaledTime += deltaTime;
         }
