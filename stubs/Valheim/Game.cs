@@ -198,7 +198,7 @@ public class Localization
     }
 }
 
-/// <summary>Puts the localized text of its TMP text's key into that text when it starts.</summary>
+/// <summary>Puts the localized text of its TMP text's key (the text it was made with) into that text when it starts.</summary>
 public class Localize : MonoBehaviour
 {
     private string m_key;
@@ -210,15 +210,9 @@ public class Localize : MonoBehaviour
         {
             m_key = text.text;
         }
-        Refresh();
     }
 
     private void Start()
-    {
-        Refresh();
-    }
-
-    private void Refresh()
     {
         TMP_Text text = GetComponent<TMP_Text>();
         if (text != null && m_key != null && Localization.instance != null)

@@ -1,7 +1,8 @@
 // Stand-in for the game Valheim: the HUD. The health panel with the food slots, the gamepad hint
-// (shown while a gamepad is in use), the hotkey bar with the player's top row, the status effect
-// icons laid out each frame by UpdateStatusEffects, and MessageHud's two message texts. Make
-// builds the layout (stand-in only: the game has it in its prefab).
+// (shown while a gamepad is in use), the hotkey bar with the player's top row, the hover text of
+// the container looked at, the status effect icons laid out each frame by UpdateStatusEffects, and
+// MessageHud's two message texts. Make builds the layout (stand-in only: the game has it in its
+// prefab).
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -23,6 +24,8 @@ public class Hud : MonoBehaviour
     public RectTransform m_statusEffectTemplate;
     /// <summary>The icons shown, one per effect.</summary>
     public List<RectTransform> m_statusEffects = new List<RectTransform>();
+    /// <summary>Under the crosshair: the hover text of the container the player looks at.</summary>
+    public TMP_Text m_hoverName;
     public int m_effectsPerRow = 7;
     public float m_statusEffectSpacing = 55f;
 
@@ -53,13 +56,16 @@ public class Hud : MonoBehaviour
         {
             return;
         }
+        GameObject hover = InventoryGui.IsVisible() ? null : player.GetHoverObject();
+        Container container = hover != null ? hover.GetComponent<Container>() : null;
+        m_hoverName.text = container != null ? container.GetHoverText() : "";
         m_tempStatusEffects.Clear();
         player.GetSEMan().GetHUDStatusEffects(m_tempStatusEffects);
         UpdateStatusEffects(m_tempStatusEffects);
     }
 
     /// <summary>
-    /// One icon per effect, with its name and its time left: icon i in row i / m_effectsPerRow and
+    /// One icon per effect, with its name, its time left and its tooltip: icon i in row i / m_effectsPerRow and
     /// column i % m_effectsPerRow, at (-4 - column * spacing, -row * spacing) from the top right.
     /// </summary>
     public void UpdateStatusEffects(List<StatusEffect> statusEffects)
@@ -85,6 +91,10 @@ public class Hud : MonoBehaviour
             name.enabled = true;
             name.text = effect != null ? Localization.instance.Localize(effect.m_name) : "";
             icon.Find("TimeText").GetComponent<TMP_Text>().text = effect != null && effect.m_ttl > 0f ? Remaining(effect.GetRemaningTime()) : "";
+            if (effect != null)
+            {
+                icon.GetComponent<UITooltip>().Set(effect.m_name, effect.GetTooltipString());
+            }
         }
     }
 
@@ -99,8 +109,8 @@ public class Hud : MonoBehaviour
     // from the bottom left, "food0", "food1", "food2" 40 x 40 at its left, 48 apart upwards, and
     // "Health" 30 x 136 beside them with its "border"; "GamepadHint" 120 x 60 at (250, 40) with its
     // "Bkg"; "HotKeyBar" at (40, -40) from the top left; "StatusEffects" 400 x 200 at (-40, -40)
-    // from the top right.
-    internal static Hud Make(Transform canvas, Sprite slot)
+    // from the top right; "HoverName" 600 x 80 at (0, -60) from the centre.
+    internal static Hud Make(Transform canvas, Sprite slot, GameObject tooltip)
     {
         var bottomLeft = Vector2.zero;
         var topLeft = new Vector2(0f, 1f);
@@ -135,6 +145,10 @@ public class Hud : MonoBehaviour
         StandInGame.Stretch("Icon", template, Vector2.zero, Vector2.zero).gameObject.AddComponent<Image>();
         StandInGame.Place(StandInGame.Text("Name", template, "", 12f).rectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(80f, 16f));
         StandInGame.Place(StandInGame.Text("TimeText", template, "", 14f).rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(48f, 20f));
+        template.gameObject.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
+        var centre = new Vector2(0.5f, 0.5f);
+        TMP_Text hover = StandInGame.Text("HoverName", root, "", 20f);
+        StandInGame.Place(hover.rectTransform, centre, centre, new Vector2(0f, -60f), new Vector2(600f, 80f));
 
         Hud component = hud.gameObject.AddComponent<Hud>();
         component.m_rootObject = root.gameObject;
@@ -142,6 +156,7 @@ public class Hud : MonoBehaviour
         component.m_gpRoot = gp;
         component.m_statusEffectListRoot = effects;
         component.m_statusEffectTemplate = template;
+        component.m_hoverName = hover;
         hud.gameObject.SetActive(true);
         return component;
     }

@@ -38,8 +38,6 @@ public class Character : MonoBehaviour
         s_characters.Clear();
     }
 
-    public float GetHealth() => m_currentHealth;
-
     /// <summary>At 0 or below the character is dead.</summary>
     public void SetHealth(float health)
     {
@@ -150,6 +148,10 @@ public class Player : Humanoid
 
     public bool m_enableAutoPickup = true;
     public bool m_teleporting;
+    /// <summary>How near something must be for the player to hover and use it.</summary>
+    public float m_maxInteractDistance = 2.5f;
+
+    private GameObject m_hovering;
 
     private Skills m_skills;
     private CraftingStation m_currentStation;
@@ -175,7 +177,8 @@ public class Player : Humanoid
         }
     }
 
-    // Status effects run their time; the local player's input switches auto pickup.
+    // Status effects run their time; the local player's input switches auto pickup and uses what
+    // the player hovers.
     private void Update()
     {
         m_seman.Update(Time.deltaTime);
@@ -187,6 +190,68 @@ public class Player : Humanoid
         {
             m_enableAutoPickup = !m_enableAutoPickup;
             Message(MessageHud.MessageType.Center, m_enableAutoPickup ? "$msg_autopickup_on" : "$msg_autopickup_off");
+        }
+        m_hovering = FindHoverObject();
+        if (m_hovering != null && ZInput.GetButtonDown("Use") && !InventoryGui.IsVisible())
+        {
+            Interact(m_hovering);
+        }
+    }
+
+    /// <summary>What the player looks at: the nearest usable thing within m_maxInteractDistance (the stand-in has no aim).</summary>
+    public GameObject GetHoverObject() => m_hovering;
+
+    private GameObject FindHoverObject()
+    {
+        GameObject nearest = null;
+        float best = m_maxInteractDistance;
+        foreach (MonoBehaviour usable in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            if (!(usable is Container || usable is Door || usable is CraftingStation || usable is Trader)
+                || Carried(usable.transform))
+            {
+                continue;
+            }
+            float distance = (usable.transform.position - transform.position).magnitude;
+            if (distance <= best)
+            {
+                best = distance;
+                nearest = usable.gameObject;
+            }
+        }
+        return nearest;
+    }
+
+    // What sits under the player (a backpack's view) is carried, not looked at.
+    private bool Carried(Transform t)
+    {
+        for (; t != null; t = t.parent)
+        {
+            if (t == transform)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    private void Interact(GameObject go)
+    {
+        if (go.GetComponent<Container>() is Container container)
+        {
+            container.Interact(this, false, false);
+        }
+        else if (go.GetComponent<Door>() is Door door)
+        {
+            door.Interact(this, false, false);
+        }
+        else if (go.GetComponent<CraftingStation>() is CraftingStation station)
+        {
+            station.Interact(this, false, false);
+        }
+        else if (go.GetComponent<Trader>() is Trader trader)
+        {
+            trader.Interact(this, false, false);
         }
     }
 

@@ -64,7 +64,7 @@ public static class StandInGame
         Sprite slot = Sprite("item_background");
         GameObject tooltip = TooltipPrefab();
         InventoryGui inventory = InventoryGui.Make(gui.transform, slot, tooltip);
-        Hud.Make(gui.transform, slot);
+        Hud.Make(gui.transform, slot, tooltip);
         StoreGui.Make(gui.transform, coins);
         inventory.m_skillsDialog = SkillsDialog.Make(gui.transform, tooltip);
         MessageHud.Make(gui.transform);
@@ -83,6 +83,17 @@ public static class StandInGame
         }
         player.OnSpawned();
         Game.instance.m_firstSpawn = false;
+    }
+
+    /// <summary>
+    /// What the game keeps when the player logs out: Player.Save of the local player, for a later
+    /// Start. The world stays as it is until StandIn.Reset.
+    /// </summary>
+    public static byte[] Logout()
+    {
+        var pkg = new ZPackage();
+        Player.m_localPlayer.Save(pkg);
+        return pkg.GetArray();
     }
 
     /// <summary>

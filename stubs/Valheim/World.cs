@@ -134,7 +134,7 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_creator;
 
-    public bool IsPlacedByPlayer() => m_creator != 0;
+    public bool IsPlacedByPlayer() => GetCreator() != 0;
 }
 
 /// <summary>A ship; its hold is a container among its children.</summary>

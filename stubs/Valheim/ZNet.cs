@@ -57,11 +57,6 @@ public class ZDO
     /// <summary>Counts every write, so a reader can tell the data changed since it last looked.</summary>
     internal uint DataRevision { get; private set; }
 
-    public long GetOwner()
-    {
-        return m_owner;
-    }
-
     /// <summary>Makes another peer the owner (0: none); only the owner's writes count in the game.</summary>
     public void SetOwner(long owner)
     {
@@ -177,15 +172,11 @@ public class ZPackage
 
     public void Write(int value) => m_writer.Write(value);
 
-    public void Write(long value) => m_writer.Write(value);
-
     public void Write(bool value) => m_writer.Write(value);
 
     public void Write(string value) => m_writer.Write(value ?? "");
 
     public int ReadInt() => m_reader.ReadInt32();
-
-    public long ReadLong() => m_reader.ReadInt64();
 
     public bool ReadBool() => m_reader.ReadBoolean();
 
@@ -202,10 +193,5 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         instance = this;
-    }
-
-    public GameObject GetPrefab(string name)
-    {
-        return m_prefabs.Find(p => p != null && p.name == name);
     }
 }
