@@ -160,7 +160,8 @@ public class Inventory
 
     /// <summary>
     /// Makes the item from the prefab of that name and adds it, in stacks of at most its stack
-    /// size; the last item made, or null when none found room or no prefab has that name.
+    /// size; the last item made, or null when none found room or no prefab has that name. The
+    /// crafter and the picked-up mark are not kept by the stand-in.
     /// </summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
         bool cheated, bool pickedUp)

@@ -28,7 +28,8 @@ public static class StandInGame
     /// game objects (Game with m_firstSpawn, ZNetScene, ObjectDB with the Rested and Cozy effects
     /// and the Coins item, ZoneSystem, GameCamera); on one canvas the InventoryGui, Hud, StoreGui,
     /// SkillsDialog and MessageHud; and the local player with an 8 x 4 inventory at the origin,
-    /// loaded from playerData (what Player.Save wrote) when given, then spawned.
+    /// loaded from playerData (what Player.Save wrote) when given, then spawned. Game.isModded
+    /// belongs to the mod loader and stays as it is.
     /// </summary>
     public static void Start(byte[] playerData = null)
     {
