@@ -28,10 +28,11 @@ public static class StandInGame
     /// game objects (Game with m_firstSpawn, ZNetScene, ObjectDB with the Rested and Cozy effects
     /// and the Coins item, ZoneSystem, GameCamera); on one canvas the InventoryGui, Hud, StoreGui,
     /// SkillsDialog and MessageHud; and the local player with an 8 x 4 inventory at the origin,
-    /// loaded from playerData (what Player.Save wrote) when given, then spawned. Game.isModded
-    /// belongs to the mod loader and stays as it is.
+    /// loaded from playerData (what Player.Save wrote) when given, then spawned. makePrefabs runs
+    /// once ObjectDB and ZNetScene exist, before the windows and the player are made, so that
+    /// saved items find their prefabs. Game.isModded belongs to the mod loader and stays as it is.
     /// </summary>
-    public static void Start(byte[] playerData = null)
+    public static void Start(byte[] playerData = null, Action makePrefabs = null)
     {
         SessionId = ++s_lastSession;
         global::Character.ClearAll();
@@ -55,6 +56,7 @@ public static class StandInGame
         ObjectDB.instance.m_StatusEffects.Add(ScriptableObject<SE_Cozy>("Cozy", "$se_resting_name"));
         ItemDrop coins = Item("Coins", ItemDrop.ItemData.ItemType.Misc, 999);
         coins.m_itemData.m_shared.m_weight = 0.01f;
+        makePrefabs?.Invoke();
 
         var camera = new GameObject("Main Camera");
         camera.AddComponent<Camera>();
