@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
