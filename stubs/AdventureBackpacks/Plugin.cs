@@ -34,7 +34,6 @@ namespace AdventureBackpacks
         public static ItemDrop Item(string name, int width = 4, int height = 2)
         {
             ItemDrop prefab = StandInGame.Item(name, ItemDrop.ItemData.ItemType.Shoulder);
-            prefab.m_itemData.m_shared.m_weight = 4f;
             Sizes[name] = new Vector2i(width, height);
             return prefab;
         }

@@ -242,7 +242,7 @@ namespace LocalCraftFromStoragePrime
             return _policy.Decide(identity, keptRow, _held).Item1 == DepositChoice.Store;
         }
 
-        /// <summary>A container with a network view that no one else has open (the one this player has open counts).</summary>
+        /// <summary>A container in the world (not one the player carries) with a network view, which no one has open.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanUse(Container chest)
         {
@@ -250,8 +250,15 @@ namespace LocalCraftFromStoragePrime
             {
                 return false;
             }
+            for (Transform t = chest.transform; t != null; t = t.parent)
+            {
+                if (t == _player.transform)
+                {
+                    return false;
+                }
+            }
             ZNetView nview = chest.GetComponent<ZNetView>();
-            return nview != null && nview.IsValid() && (!chest.IsInUse() || _gui.m_currentContainer == chest);
+            return nview != null && nview.IsValid() && !chest.IsInUse();
         }
 
         /// <summary>"player" when the player is gone, dead or teleporting; "cancelled" when the window closed or shows a container.</summary>
