@@ -23,7 +23,7 @@ namespace StoreNearby;
 public class Plugin : FentetorCore.FentetorModule
 {
   /// <summary>Local Craft From Storage Prime, which this mod replaces.</summary>
-  internal const string LcfspGuid = "someauthor.valheim.localcraftfromstorageprime";
+  internal const string LcfspGuid = "LuminairPrime.valheim.localcraftfromstorageprime";
   private const string LcfspConfig = LcfspGuid + ".cfg";
   private const string Label = "Store Nearby";
 
@@ -505,7 +505,7 @@ public class Plugin : FentetorCore.FentetorModule
   // -------------------------------------------------------------- magic
 
   /// <summary>Where Epic Loot keeps its item data.</summary>
-  private const string MagicKey = "lootauthor.mods.epicloot#EpicLoot.MagicItemComponent";
+  private const string MagicKey = "randyknapp.mods.epicloot#EpicLoot.MagicItemComponent";
 
   /// <summary>Epic Loot's <c>ItemFavorites.IsProtected</c>, when the mod is around.</summary>
   private static Func<ItemDrop.ItemData, bool> _favourite;

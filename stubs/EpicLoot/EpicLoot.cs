@@ -11,10 +11,10 @@ namespace EpicLoot
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>The custom data key of an item's magic: JSON, e.g. {"Rarity":1,"IsUnidentified":false}; empty or "null" is none.</summary>
-        internal const string MagicItemKey = "lootauthor.mods.epicloot#EpicLoot.MagicItemComponent";
+        internal const string MagicItemKey = "randyknapp.mods.epicloot#EpicLoot.MagicItemComponent";
 
         /// <summary>The custom data key of the favourite mark: "true" on a protected item.</summary>
-        internal const string FavoriteKey = "lootauthor.mods.epicloot#EpicLoot.Favorite";
+        internal const string FavoriteKey = "randyknapp.mods.epicloot#EpicLoot.Favorite";
     }
 
     public static class ItemDataExtensions
