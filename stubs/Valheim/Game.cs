@@ -59,11 +59,19 @@ public class GameCamera : MonoBehaviour
         return player != null && player.m_eye != null ? player.m_eye.position + m_3rdOffset : transform.position;
     }
 
-    /// <summary>Where the camera goes: m_distance behind the offset eye; the near clipping follows.</summary>
+    /// <summary>
+    /// Where the camera goes: m_distance behind the offset eye; in first person (a distance of 0)
+    /// at the player's own eye. The near clipping follows.
+    /// </summary>
     public void GetCameraPosition(float dt, out Vector3 pos, out Quaternion rot)
     {
         Vector3 eye = GetOffsetedEyePos();
-        Vector3 forward = Player.m_localPlayer != null ? Player.m_localPlayer.transform.forward : new Vector3(0f, 0f, 1f);
+        Player player = Player.m_localPlayer;
+        if (m_distance <= 0f && player != null && player.m_eye != null)
+        {
+            eye = player.m_eye.position;
+        }
+        Vector3 forward = player != null ? player.transform.forward : new Vector3(0f, 0f, 1f);
         pos = eye - forward * m_distance;
         rot = Quaternion.identity;
         UpdateNearClipping(eye, pos, dt);

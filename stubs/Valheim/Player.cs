@@ -295,8 +295,10 @@ public class Player : Humanoid
         SetHealth(m_health);
     }
 
-    /// <summary>The stand-in plays no arrival intro.</summary>
-    public bool InIntro() => false;
+    /// <summary>Stand-in only: while set, the arrival intro plays (the stand-in plays none by itself).</summary>
+    public bool m_intro;
+
+    public bool InIntro() => m_intro;
 
     public bool IsTeleporting() => m_teleporting;
 
