@@ -95,7 +95,10 @@ namespace HudGrid
             // Legends' ability bar goes on top of the grid.
             float top = rows > 0 ? RowY[rows - 1] + size + gap : RowY[0];
             if (_abilityBar != null && _abilityBar.gameObject.activeInHierarchy && _abilityBar.childCount > 0)
+            {
+                PartOf(_abilityBar); // recorded, so that Restore puts the bar back too
                 MoveBy(_abilityBar, OnScreen(_abilityBar).min, new Vector2(left, top));
+            }
         }
 
         // Food's own layout: its three slots give the rows, its slot width the size, and its spacing from
