@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using BepInEx.Configuration;
 using CDEV.EquipmentSlots;
 using TMPro;
 using UnityEngine;
@@ -126,8 +127,12 @@ namespace NorvaRex.Tests
             Assert.Equal(cell.yMax, OnScreen(quick.Find("FentetorHudGridKey")).yMax, 2);
             Assert.Equal("5", Text(quick, "FentetorHudGridCount"));
             Assert.Equal(cell.yMin + 1f, OnScreen(quick.Find("FentetorHudGridCount")).yMin, 2);
-            // An empty quick slot shows no count.
+            // An empty quick slot shows no count; a key with a modifier is shortened.
             Assert.False(QuickSlots()[1].Find("FentetorHudGridCount").gameObject.activeSelf);
+            BepInEx.Bootstrap.Chainloader.PluginInfos["cdev.equipmentslots"].Instance.Config
+                .First(pair => pair.Key.Key == "Quick slot 2").Value.BoxedValue = new KeyboardShortcut(KeyCode.Alpha1, KeyCode.LeftShift);
+            StandIn.Frame();
+            Assert.Equal("Shift1", Text(QuickSlots()[1], "FentetorHudGridKey"));
 
             // An ability's key is its time text: the seconds left while it cools down; it has no count.
             Transform ability = Abilities()[0];
