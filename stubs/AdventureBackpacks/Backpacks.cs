@@ -142,6 +142,15 @@ namespace AdventureBackpacks.Components
             ContainerInventory.SetValue(container, inventory);
         }
 
+        // Postfix on ItemData.GetWeight: a backpack's contents count toward whoever carries it.
+        internal static void AddContentsWeight(ItemDrop.ItemData __instance, ref float __result)
+        {
+            if (StandInBackpacks.IsBackpack(__instance))
+            {
+                __result += __instance.Data().GetOrCreate<BackpackComponent>().GetInventory().GetTotalWeight();
+            }
+        }
+
         internal static bool IsBackpackInventory(Inventory inventory)
         {
             return inventory != null && Inventories.TryGetValue(inventory, out _);

@@ -3,6 +3,7 @@
 // StandInBackpacks.Item (stand-in only), when the game's item prefabs are made.
 using System.Collections.Generic;
 using BepInEx;
+using HarmonyLib;
 
 namespace AdventureBackpacks
 {
@@ -10,6 +11,13 @@ namespace AdventureBackpacks
     public class Plugin : BaseUnityPlugin
     {
         internal const string Guid = "vapok.mods.adventurebackpacks";
+
+        // A carried backpack weighs what it holds on top of its own weight.
+        private void Awake()
+        {
+            new Harmony(Guid).Patch(AccessTools.Method(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetWeight)),
+                postfix: new HarmonyMethod(typeof(Components.BackpackComponent), nameof(Components.BackpackComponent.AddContentsWeight)));
+        }
 
         // What the mod's patches on the inventory window do as it changes: after every other
         // behaviour has had its frame, so the next frame starts with it in order.

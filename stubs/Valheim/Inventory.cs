@@ -418,7 +418,7 @@ public class Inventory
         m_totalWeight = 0f;
         foreach (ItemDrop.ItemData item in m_inventory)
         {
-            m_totalWeight += item.m_shared.m_weight * item.m_stack;
+            m_totalWeight += item.GetWeight();
         }
     }
 

@@ -89,6 +89,12 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
+        /// <summary>What the stack weighs; what mods add to an item (a backpack's contents) they add here.</summary>
+        public float GetWeight()
+        {
+            return m_shared.m_weight * m_stack;
+        }
+
         /// <summary>Whether the item can be worn or held.</summary>
         public bool IsEquipable()
         {
