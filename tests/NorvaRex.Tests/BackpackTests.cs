@@ -56,6 +56,18 @@ namespace NorvaRex.Tests
             StandIn.Frames(2);
         }
 
+        private static BepInEx.Configuration.ConfigEntryBase MiddleClickSetting() =>
+            Loader.Setting("Backpack Quick Open - General", "Middle-click opens backpacks");
+
+        // Stands for an Adventure Backpacks without OpenBackpack: looking it up finds nothing.
+        private static bool NoOpenBackpack(string name, ref MethodInfo __result)
+        {
+            if (name != "OpenBackpack")
+                return true;
+            __result = null;
+            return false;
+        }
+
         [Fact]
         public void AMiddleClickOpensACarriedBackpackWithoutWearingIt()
         {
@@ -86,7 +98,8 @@ namespace NorvaRex.Tests
             Assert.Equal(21f, player.GetInventory().GetTotalWeight());
             byte[] saved = StandInGame.Logout();
 
-            // Take all changes only the bag's inventory; the player's weight follows at once.
+            // Take all: the player's inventory changes first, while the bag still holds the wood;
+            // the bag's change that follows sets the player's weight right at once.
             Gui.m_takeAllButton.Press();
             Assert.Equal(0, Shown.NrOfItems());
             Assert.Equal(21f, player.GetInventory().GetTotalWeight());
@@ -120,6 +133,7 @@ namespace NorvaRex.Tests
                 case "another backpack": Click(Gui.m_playerGrid, other, 2); break;
                 case "window": InventoryKey(); InventoryKey(); break;
                 case "chest": Gui.Show(StandInGame.Chest(new Vector3(1f, 0f, 0f))); break;
+                // The stand-in window has no dropping: the game's drop takes the bag out so.
                 case "drop": player.GetInventory().RemoveItem(bag); break;
                 case "wear": player.EquipItem(other); break;
             }
@@ -167,17 +181,14 @@ namespace NorvaRex.Tests
             Assert.Null(Gui.m_currentContainer);
             Assert.DoesNotContain("Could not open", Loader.Log);
 
-            ConfigSetting().BoxedValue = false;
+            MiddleClickSetting().BoxedValue = false;
             Click(Gui.m_playerGrid, bag, 2);
             Assert.Null(Gui.m_currentContainer);
 
-            ConfigSetting().BoxedValue = true;
+            MiddleClickSetting().BoxedValue = true;
             Click(Gui.m_playerGrid, bag, 2);
             Assert.NotNull(Gui.m_currentContainer);
         }
-
-        private static BepInEx.Configuration.ConfigEntryBase ConfigSetting() =>
-            Loader.Setting("Backpack Quick Open - General", "Middle-click opens backpacks");
 
         [Fact]
         public void AtACraftingStationTheWornBackpackOpensWithTheInventory()
@@ -208,18 +219,11 @@ namespace NorvaRex.Tests
             Assert.Null(Gui.m_currentContainer);
         }
 
-        // Stands for an Adventure Backpacks without OpenBackpack: looking it up finds nothing.
-        private static bool NoOpenBackpack(string name, ref MethodInfo __result)
-        {
-            if (name != "OpenBackpack")
-                return true;
-            __result = null;
-            return false;
-        }
-
         [Fact]
         public void AnAdventureBackpacksWithoutTheMembersNeededLeavesBothOffWithAWarning()
         {
+            // Both start switched off; while a test-local patch hides OpenBackpack from the lookups
+            // (no second copy of the companion needed), they are switched on.
             Player player = Start("[Modules]\nBackpack Quick Open = false\nBackpack At Stations = false\n");
             var harmony = new Harmony("NorvaRex.Tests.Backpacks");
             harmony.Patch(AccessTools.Method(typeof(AccessTools), nameof(AccessTools.Method),
@@ -237,6 +241,7 @@ namespace NorvaRex.Tests
 
             Assert.Contains("Backpack Quick Open is off: this Adventure Backpacks version has no backpack code we know.", Loader.Log);
             Assert.Contains("Backpack At Stations is off: this Adventure Backpacks version has no backpack code we know.", Loader.Log);
+            // Neither patched the game: a middle click and a station open no backpack.
             ItemDrop.ItemData bag = Add(player, "BackpackA");
             InventoryKey();
             Click(Gui.m_playerGrid, bag, 2);
