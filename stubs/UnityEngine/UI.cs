@@ -134,6 +134,29 @@ namespace UnityEngine.UI
         /// <summary>The visible part; null means the scroll rect itself.</summary>
         public RectTransform viewport { get; set; }
 
+        /// <summary>What scrolls: it moves up as the view goes down.</summary>
+        public RectTransform content { get; set; }
+
+        /// <summary>
+        /// 1 with the content's top in view, 0 with its bottom; setting it (as the player's wheel or
+        /// scroll bar does) moves the content and raises onValueChanged.
+        /// </summary>
+        public float verticalNormalizedPosition
+        {
+            get => Overflow() > 0f ? 1f - content.anchoredPosition.y / Overflow() : 1f;
+            set
+            {
+                content.anchoredPosition = new Vector2(content.anchoredPosition.x, (1f - Mathf.Clamp01(value)) * Overflow());
+                m_onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
+            }
+        }
+
+        // How much taller the content is than the view.
+        private float Overflow()
+        {
+            return Mathf.Max(0f, content.rect.height - (viewport != null ? viewport : (RectTransform)transform).rect.height);
+        }
+
         internal override bool NeedsRectTransform => true;
     }
 }
