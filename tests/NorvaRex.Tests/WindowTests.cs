@@ -102,7 +102,8 @@ namespace NorvaRex.Tests
             Set("Effect Details", "Duration in minutes", minutes);
             Set("Effect Details", "Show hidden values", hidden);
 
-            string tip = EffectTip(new SE_Stats { m_tooltip = "Calm", m_ttl = ttl, m_modifyAttackSkill = Skills.SkillType.All, m_damageModifier = 1.1f });
+            // An XP bonus for no skill shows nothing.
+            string tip = EffectTip(new SE_Stats { m_tooltip = "Calm", m_ttl = ttl, m_modifyAttackSkill = Skills.SkillType.All, m_damageModifier = 1.1f, m_raiseSkillModifier = 0.5f });
 
             Assert.Equal("Calm\n" + (hidden ? "All damage: <color=orange>+10%</color>\n" : "") + "$se_ttl: <color=orange>" + shown + "</color>\n", tip);
         }
