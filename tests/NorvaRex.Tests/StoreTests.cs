@@ -321,6 +321,40 @@ public class StoreTests
         Assert.Equal(5, Count(Mine, "Stone"));
     }
 
+    // The owner's answer is slow: a chest in Slow is not ready yet (the stand-in grants a request at once).
+    private static readonly HashSet<Container> Slow = new HashSet<Container>();
+
+    private static bool Answering(Container chest, ref bool __result) => !Slow.Contains(chest) || (__result = false);
+
+    [Fact]
+    public void RequestedChestsAreWaitedForAtMost2Point5SecondsWithTheButtonGreyed()
+    {
+        Start();
+        new Harmony("NorvaRex.Tests").Patch(AccessTools.Method(typeof(FentetorStorage.Chests), nameof(FentetorStorage.Chests.Ready)),
+            prefix: new HarmonyMethod(typeof(StoreTests), nameof(Answering)));
+        Container slow = Chest(3f, "Wood");
+        Slow.Clear();
+        Slow.Add(slow);
+        Give("Wood", 5, 0, 2);
+        OpenInventory();
+
+        Press(Sn, 50);
+        Assert.Equal(5, Count(Mine, "Wood"));
+        Assert.False(Find(Sn).interactable);
+        Slow.Clear();
+        StandIn.Frames(30);
+        Assert.Equal(6, Count(slow, "Wood"));
+
+        // A chest that never gets ready is skipped once 2.5 s have passed.
+        Slow.Add(slow);
+        Give("Wood", 5, 0, 2);
+        Press(Sn, 120);
+        Assert.Equal("Stored 5 items in 1 chest", Message);
+        StandIn.Frames(10);
+        Assert.Equal(5, Count(Mine, "Wood"));
+        Assert.Equal("No chest nearby holds these items", Message);
+    }
+
     [Fact]
     public void OnItsFirstStartItTakesOverTheReplacedSettingsOnceAndSwitchesThatModOff()
     {
