@@ -31,11 +31,8 @@ public static class ZInput
     /// <summary>Stand-in only: the button goes down in the next frame and up in the one after.</summary>
     public static void PressButton(string name) => Press(Button(name));
 
-    /// <summary>Stand-in only: the button goes down in the next frame and stays held until ReleaseButton.</summary>
+    /// <summary>Stand-in only: the button goes down in the next frame and stays held (a new world lets it go).</summary>
     public static void HoldButton(string name) => Hold(Button(name));
-
-    /// <summary>Stand-in only: a held button goes up in the next frame.</summary>
-    public static void ReleaseButton(string name) => Release(Button(name));
 
     /// <summary>Stand-in only: the key goes down in the next frame and up in the one after.</summary>
     public static void PressKey(KeyCode key) => Press(Key(key));
