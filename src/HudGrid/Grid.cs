@@ -307,7 +307,7 @@ namespace HudGrid
             Fit(p.Slot.rectTransform, cell);
             if (p.TheirKey != null && p.Key != null)
             {
-                p.Key.text = Short(p.TheirKey.text);
+                p.Key.text = p.TheirKey.text;
                 // The key's box runs from 4 px inside the cell's left edge to 2 px short of its
                 // right. It reaches from the cell's top down by the font's height plus 4 px.
                 Fit(p.Key.rectTransform, new Rect(cell.xMin + 4f, cell.yMax - KeyPx * Scale() - 4f, cell.width - 6f, KeyPx * Scale() + 4f));

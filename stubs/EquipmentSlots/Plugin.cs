@@ -29,15 +29,6 @@ namespace CDEV.EquipmentSlots
             };
         }
 
-        // A slot's key as a player reads it: modifiers first, "LeftShift + 1".
-        internal static string KeyText(int slot)
-        {
-            KeyboardShortcut key = QuickSlotKeys[slot].Value;
-            string text = key.MainKey >= KeyCode.Alpha0 && key.MainKey <= KeyCode.Alpha9
-                ? ((int)(key.MainKey - KeyCode.Alpha0)).ToString() : key.MainKey.ToString();
-            return string.Concat(key.Modifiers.Select(modifier => modifier + " + ")) + text;
-        }
-
         // The HUD and the inventory window are made after the plug-ins load: the bar and the panel
         // are built once they exist.
         private void Update()

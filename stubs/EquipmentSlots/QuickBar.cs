@@ -40,7 +40,7 @@ namespace CDEV.EquipmentSlots
                 widget.Icon.enabled = item != null;
                 widget.Icon.sprite = item != null && item.m_shared.m_icons.Length > 0 ? item.m_shared.m_icons[0] : null;
                 widget.TimeText.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
-                widget.Name.text = Plugin.KeyText(i);
+                widget.Name.text = Plugin.QuickSlotKeys[i].Value.ToString();
             }
         }
 

@@ -59,7 +59,7 @@ namespace CDEV.EquipmentSlots
                 slot.m_icon.enabled = item != null;
                 slot.m_icon.sprite = item != null && item.m_shared.m_icons.Length > 0 ? item.m_shared.m_icons[0] : null;
                 slot.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
-                slot.m_binding.text = quick ? Plugin.KeyText(i - Worn.Length) : "";
+                slot.m_binding.text = quick ? Plugin.QuickSlotKeys[i - Worn.Length].Value.ToString() : "";
                 slot.m_equiped.enabled = item != null && item.m_equipped;
             }
         }

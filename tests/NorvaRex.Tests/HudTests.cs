@@ -50,6 +50,8 @@ namespace NorvaRex.Tests
         private static Transform[] QuiverSlots() => QuiverBar().Find("Slots").Cast<Transform>().ToArray();
         private static Transform AbilityBar() => Hud.instance.m_rootObject.transform.Find("AbilityBar(Clone)");
         private static string Text(Transform t, string child) => t.Find(child).GetComponent<TMP_Text>().text;
+        private static void Bind(string mod, string key, KeyboardShortcut value) =>
+            BepInEx.Bootstrap.Chainloader.PluginInfos[mod].Instance.Config.First(pair => pair.Key.Key == key).Value.BoxedValue = value;
 
         // A quick slot or ability: its dark slot fills the cell, its icon 80% of it, centred.
         private static void InCell(Transform element, Rect cell)
@@ -127,12 +129,13 @@ namespace NorvaRex.Tests
             Assert.Equal(cell.yMax, OnScreen(quick.Find("FentetorHudGridKey")).yMax, 2);
             Assert.Equal("5", Text(quick, "FentetorHudGridCount"));
             Assert.Equal(cell.yMin + 1f, OnScreen(quick.Find("FentetorHudGridCount")).yMin, 2);
-            // An empty quick slot shows no count; a key with a modifier is shortened.
+            // An empty quick slot shows no count; a key with a modifier stays as the mod writes it.
             Assert.False(QuickSlots()[1].Find("FentetorHudGridCount").gameObject.activeSelf);
-            BepInEx.Bootstrap.Chainloader.PluginInfos["cdev.equipmentslots"].Instance.Config
-                .First(pair => pair.Key.Key == "Quick slot 2").Value.BoxedValue = new KeyboardShortcut(KeyCode.Alpha1, KeyCode.LeftShift);
+            Bind("cdev.equipmentslots", "Quick slot 2", new KeyboardShortcut(KeyCode.Alpha1, KeyCode.LeftShift));
+            Bind("ValheimLegends", "Ability 2", new KeyboardShortcut(KeyCode.F, KeyCode.LeftAlt));
             StandIn.Frame();
-            Assert.Equal("Shift1", Text(QuickSlots()[1], "FentetorHudGridKey"));
+            Assert.Equal("Alpha1 + LeftShift", Text(QuickSlots()[1], "FentetorHudGridKey"));
+            Assert.Equal("F + LeftAlt", Text(Abilities()[1], "FentetorHudGridKey"));
 
             // An ability's key is its time text: the seconds left while it cools down; it has no count.
             Transform ability = Abilities()[0];
