@@ -306,9 +306,12 @@ namespace NorvaRex.Tests
             Assert.False(food.isOn);
             Reopen(store);
             Assert.False(store.m_sellButton.interactable);
+            // Ticking Food again with the window open turns the button on at the next frame.
+            food.isOn = true;
+            StandIn.Frame();
+            Assert.True(store.m_sellButton.interactable);
 
             // At another trader the boxes are hidden and hides and food do not sell.
-            Set("Sell To Haldor", "Sell food", true);
             Set("Sell To Haldor", "Sell hides", true);
             store.Hide();
             Object.Destroy(Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).Single().gameObject);
