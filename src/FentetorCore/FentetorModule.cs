@@ -28,6 +28,9 @@ namespace FentetorCore
         /// <summary>One Harmony per module, with the module's id, so switching it off removes exactly its patches.</summary>
         public Harmony ModuleHarmony { get; private set; }
 
+        // The plugin that SwitchOffReplaced switched off, switched on again when this module stops.
+        private BaseUnityPlugin _replaced;
+
         internal void Setup(FentetorPlugin plugin, ModuleInfo info)
         {
             _plugin = plugin;
@@ -68,7 +71,17 @@ namespace FentetorCore
                 return;
             }
             info.Instance.enabled = false;
+            _replaced = info.Instance;
             Logger.LogInfo($"{name} is switched off: {_info.Name} replaces it.");
+        }
+
+        /// <summary>Switches the plugin that this module switched off back on, as the module stops.</summary>
+        internal void SwitchOnReplaced()
+        {
+            if (_replaced != null)
+            {
+                _replaced.enabled = true;
+            }
         }
     }
 }

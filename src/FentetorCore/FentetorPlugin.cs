@@ -41,6 +41,7 @@ namespace FentetorCore
                 }
                 // The patches go at once; the component's OnDestroy runs when Unity destroys it.
                 running.ModuleHarmony.UnpatchAll(running.ModuleHarmony.Id);
+                running.SwitchOnReplaced();
                 Destroy(running.gameObject);
                 _running.Remove(module);
                 Logger.LogInfo($"{module.Name} stopped.");

@@ -140,7 +140,7 @@ public class Plugin : FentetorCore.FentetorModule
 
   private static void RefreshBox()
   {
-    if (InventoryGui.instance != null) Box.Refresh(InventoryGui.instance, Checkbox.Value);
+    if (Running && InventoryGui.instance != null) Box.Refresh(InventoryGui.instance, Checkbox.Value);
   }
 
   [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Show))]

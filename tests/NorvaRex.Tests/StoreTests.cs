@@ -298,6 +298,13 @@ public class StoreTests
         Open(chest);
         Assert.False(box.gameObject.activeSelf);
         Assert.True(Gui.m_containerName.enabled);
+
+        // A stopped Store Nearby draws no box when the setting is turned on again.
+        Set("Modules", "Store Nearby", false);
+        StandIn.Frame();
+        Set("Store Nearby - 3 - Chests", "Chest checkbox", true);
+        Assert.True(Gui.m_containerName.enabled);
+        Assert.DoesNotContain(Gui.m_container.GetComponentsInChildren<Toggle>(false), t => t.transform.Find("Label") != null);
     }
 
     [Fact]
@@ -368,8 +375,13 @@ public class StoreTests
         Set(Range, "Range (m)", 40f);
         Set("Modules", "Store Nearby", false);
         StandIn.Frame();
+        // Stopped, it switches that mod back on, and its button shows again.
+        Assert.True(Chainloader.PluginInfos["LuminairPrime.valheim.localcraftfromstorageprime"].Instance.enabled);
+        StandIn.Frame();
+        Assert.True(Shown("DepositButton"));
         Set("Modules", "Store Nearby", true);
         StandIn.Frame();
+        Assert.False(Chainloader.PluginInfos["LuminairPrime.valheim.localcraftfromstorageprime"].Instance.enabled);
         Assert.Equal(40f, Loader.Setting(Range, "Range (m)").BoxedValue);
         Assert.Single(Loader.Log.Split('\n'), line => line.Contains("Took over the settings"));
     }
