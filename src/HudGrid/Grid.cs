@@ -450,10 +450,10 @@ namespace HudGrid
             if (p.BasePixels <= 1f)
             {
                 rt.localScale = p.Scale;
-                p.BasePixels = OnScreen(measured).width;
+                p.BasePixels = OnScreen(measured).width / Scale();
             }
             if (p.BasePixels > 1f)
-                rt.localScale = p.Scale * (pixels / p.BasePixels);
+                rt.localScale = p.Scale * (pixels / (p.BasePixels * Scale()));
         }
 
         private static float Scale()
@@ -519,7 +519,7 @@ namespace HudGrid
         {
             public Vector3 Scale;
             public Vector2 Position;
-            public float BasePixels; // screen size of the measured part, remembered once it has been measured
+            public float BasePixels; // size of the measured part in the hud's pixels, remembered once it has been measured
             public Image Slot;
             public TMP_Text Key;
             public TMP_Text Count;

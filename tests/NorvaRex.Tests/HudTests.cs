@@ -210,6 +210,11 @@ namespace NorvaRex.Tests
             Loader.Setting("HUD Grid - General", "Use slot size").BoxedValue = false;
             StandIn.Frames(2);
             Rows(555f + 12f, new[] { 60f, 132f, 204f }, 60f, 12f, QuickSlots(), Abilities(), QuiverSlots());
+
+            // The HUD's scale set back to 1 after the layout: the cells follow it, the hint now up to x 370.
+            StandInGame.Canvas.scaleFactor = 1f;
+            StandIn.Frames(2);
+            Rows(370f + FoodGap, FoodRows, Food, FoodGap, QuickSlots(), Abilities(), QuiverSlots());
         }
 
         [Fact]
