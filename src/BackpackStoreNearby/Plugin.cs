@@ -127,6 +127,10 @@ namespace BackpackStoreNearby
             _identities = Require(AccessTools.Field(_depositOperation, "_identities"));
             var policy = Require(AccessTools.TypeByName("LocalCraftFromStoragePrime.DepositPolicy"));
             _decide = Require(AccessTools.Method(policy, "Decide"));
+            // The methods that Patch hooks after the visibility postfix are checked here as well.
+            Require(AccessTools.Method(Require(AccessTools.TypeByName("LocalCraftFromStoragePrime.DepositAction")), "Run"));
+            foreach (var name in new[] { "InvalidReason", "CanUse", "Eligible" })
+                Require(AccessTools.Method(_depositOperation, name));
 
             var plugin = Require(AccessTools.TypeByName("LocalCraftFromStoragePrime.Plugin"));
             _settings = Require(AccessTools.Property(plugin, "Settings"));
