@@ -77,15 +77,15 @@ namespace HudGrid
                 // Size is clamped to 24..128 at hud scale, then turned into screen px: 56 at a
                 // scale factor of 1.5 is 84 px, so a bottom of 100 with gap 6 gives rows at 100,
                 // 190 and 280.
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < RowY.Length; i++)
                     RowY[i] = bottom + i * (size + gap);
             }
             // Rows are handed out in order, so a missing mod leaves no gap: without quick slots,
-            // abilities take the lowest row. Potions, Abilities and Quiver each refill the shared
+            // abilities take the lowest row. QuickSlots, Abilities and Quiver each refill the shared
             // Row list, so each Lay must run before the next one fills it.
             int rows = 0;
 
-            if (Potions())
+            if (QuickSlots())
                 Lay(RowY[rows++], left, size, gap, false);
             if (Abilities())
                 Lay(RowY[rows++], left, size, gap, false);
@@ -165,16 +165,16 @@ namespace HudGrid
             if (_resolved)
                 return;
             _resolved = true;
-            Type le = AccessTools.TypeByName("ValheimLegends.ValheimLegends");
-            _legends = le != null ? AccessTools.Field(le, "abilitiesStatus") : null;
-            Type tq = AccessTools.TypeByName("CDEV.EquipmentSlots.QuickBar");
-            _cdevWidgets = tq != null ? AccessTools.Field(tq, "Widgets") : null;
-            Type tw = tq != null ? AccessTools.Inner(tq, "Widget") : null;
-            _cdevRoot = tw != null ? AccessTools.Field(tw, "Root") : null;
+            Type legends = AccessTools.TypeByName("ValheimLegends.ValheimLegends");
+            _legends = legends != null ? AccessTools.Field(legends, "abilitiesStatus") : null;
+            Type quickBar = AccessTools.TypeByName("CDEV.EquipmentSlots.QuickBar");
+            _cdevWidgets = quickBar != null ? AccessTools.Field(quickBar, "Widgets") : null;
+            Type widget = quickBar != null ? AccessTools.Inner(quickBar, "Widget") : null;
+            _cdevRoot = widget != null ? AccessTools.Field(widget, "Root") : null;
         }
 
         // Equipment Slots' quick bar widgets that are showing
-        private static bool Potions()
+        private static bool QuickSlots()
         {
             Row.Clear();
             Array widgets = _cdevWidgets?.GetValue(null) as Array;
@@ -420,14 +420,14 @@ namespace HudGrid
         private static void RefreshQuiverTexts()
         {
             Transform barRoot = _quiverSlots != null ? _quiverSlots.parent : null;
-            Component qh = barRoot != null ? barRoot.GetComponent("QuiverHud") : null;
-            if (qh == null)
+            Component quiverHud = barRoot != null ? barRoot.GetComponent("QuiverHud") : null;
+            if (quiverHud == null)
                 return;
-            Type t = qh.GetType();
-            FieldInfo gp = AccessTools.Field(t, "_lastGamepad");
-            if (gp != null && gp.FieldType == typeof(bool))
-                gp.SetValue(qh, !(bool)gp.GetValue(qh));
-            Array slots = AccessTools.Field(t, "_slots")?.GetValue(qh) as Array;
+            Type t = quiverHud.GetType();
+            FieldInfo lastGamepad = AccessTools.Field(t, "_lastGamepad");
+            if (lastGamepad != null && lastGamepad.FieldType == typeof(bool))
+                lastGamepad.SetValue(quiverHud, !(bool)lastGamepad.GetValue(quiverHud));
+            Array slots = AccessTools.Field(t, "_slots")?.GetValue(quiverHud) as Array;
             if (slots == null)
                 return;
             foreach (object s in slots)
