@@ -326,13 +326,13 @@ namespace SellToHaldor
             Vector3 middle = button.parent.InverseTransformPoint((corners[0] + corners[1]) * 0.5f);
             rect.localPosition = new Vector3(middle.x - leftOfButton, middle.y, 0f);
 
-            GameObject backed = new GameObject("Background", typeof(RectTransform));
-            backed.transform.SetParent(rect, false);
-            RectTransform back = (RectTransform)backed.transform;
+            GameObject backGo = new GameObject("Background", typeof(RectTransform));
+            backGo.transform.SetParent(rect, false);
+            RectTransform back = (RectTransform)backGo.transform;
             back.anchorMin = Vector2.zero;
             back.anchorMax = Vector2.one;
             back.offsetMin = back.offsetMax = Vector2.zero;
-            Image backdrop = backed.AddComponent<Image>();
+            Image backdrop = backGo.AddComponent<Image>();
             Sprite slot = SlotSprite();
             if (slot != null)
             {
@@ -346,15 +346,15 @@ namespace SellToHaldor
             TMP_Text storeText = gui.m_sellButton.GetComponentInChildren<TMP_Text>(true);
             Color orange = storeText != null ? storeText.color : new Color(1f, 0.63f, 0.24f);
 
-            GameObject tied = new GameObject("Checkmark", typeof(RectTransform));
-            tied.transform.SetParent(back, false);
-            RectTransform tick = (RectTransform)tied.transform;
+            GameObject tickGo = new GameObject("Checkmark", typeof(RectTransform));
+            tickGo.transform.SetParent(back, false);
+            RectTransform tick = (RectTransform)tickGo.transform;
             tick.anchorMin = Vector2.zero;
             tick.anchorMax = Vector2.one;
             // Four units past the box on each side, so the tick stands out from the slot.
             tick.offsetMin = new Vector2(-4f, -4f);
             tick.offsetMax = new Vector2(4f, 4f);
-            Image mark = tied.AddComponent<Image>();
+            Image mark = tickGo.AddComponent<Image>();
             mark.sprite = TickSprite();
             mark.color = orange;
             // Clicks pass to the toggle's background instead of stopping on the tick.
@@ -363,21 +363,21 @@ namespace SellToHaldor
             if (storeText != null)
             {
                 // Beside the box, not over it, in the store's font and colour.
-                GameObject labelled = new GameObject("Label", typeof(RectTransform));
-                labelled.transform.SetParent(rect, false);
-                RectTransform text = (RectTransform)labelled.transform;
+                GameObject labelGo = new GameObject("Label", typeof(RectTransform));
+                labelGo.transform.SetParent(rect, false);
+                RectTransform text = (RectTransform)labelGo.transform;
                 text.anchorMin = new Vector2(1f, 0f);
                 text.anchorMax = new Vector2(1f, 1f);
                 text.pivot = new Vector2(0f, 0.5f);
                 text.anchoredPosition = new Vector2(6f, 0f);
                 text.sizeDelta = new Vector2(60f, 0f);
-                TextMeshProUGUI value = labelled.AddComponent<TextMeshProUGUI>();
-                value.font = storeText.font;
-                value.fontSize = 18f;
-                value.color = orange;
-                value.alignment = TextAlignmentOptions.MidlineLeft;
-                value.text = label;
-                value.raycastTarget = false;
+                TextMeshProUGUI labelText = labelGo.AddComponent<TextMeshProUGUI>();
+                labelText.font = storeText.font;
+                labelText.fontSize = 18f;
+                labelText.color = orange;
+                labelText.alignment = TextAlignmentOptions.MidlineLeft;
+                labelText.text = label;
+                labelText.raycastTarget = false;
             }
 
             Toggle toggle = root.AddComponent<Toggle>();
@@ -391,10 +391,10 @@ namespace SellToHaldor
             });
 
             // The hover tip uses the inventory's own tooltip prefab; without it, none is shown.
-            UITooltip tip0 = root.AddComponent<UITooltip>();
-            tip0.m_tooltipPrefab = InventoryGui.instance?.m_playerGrid?.m_elementPrefab?
+            UITooltip tooltip = root.AddComponent<UITooltip>();
+            tooltip.m_tooltipPrefab = InventoryGui.instance?.m_playerGrid?.m_elementPrefab?
                 .GetComponent<UITooltip>()?.m_tooltipPrefab;
-            tip0.Set(title, tip, null, new Vector2());
+            tooltip.Set(title, tip, null, new Vector2());
             Boxes.Add(new Box {Rect = rect, Toggle = toggle, Setting = setting});
         }
 
