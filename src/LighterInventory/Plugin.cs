@@ -183,12 +183,12 @@ namespace LighterInventory
 
             RectTransform content = gui.m_recipeListRoot;
             (_listScroll.viewport != null ? _listScroll.viewport : (RectTransform)_listScroll.transform).GetWorldCorners(Corners);
-            // Corner 0 is the view's lower-left and corner 1 its upper-left. So top holds the
-            // lower edge and bottom the upper edge, both in the content's space.
-            float top = content.InverseTransformPoint(Corners[0]).y;
-            float bottom = content.InverseTransformPoint(Corners[1]).y;
+            // Corner 0 is the view's lower-left and corner 1 its upper-left: its lower and upper
+            // edges, both in the content's space.
+            float lower = content.InverseTransformPoint(Corners[0]).y;
+            float upper = content.InverseTransformPoint(Corners[1]).y;
             // A view under one unit tall has not been laid out yet.
-            bool unknownView = bottom - top < 1f;
+            bool unknownView = upper - lower < 1f;
             // With a spacing of 32, rows within 96 units of the view are active.
             float leeway = gui.m_recipeListSpace * 3f; // A row is shown three spacings before it comes in view.
 
@@ -201,7 +201,7 @@ namespace LighterInventory
                 float y = rect.localPosition.y;
                 Rect box = rect.rect;
                 // With no usable view height every row is shown.
-                bool shown = unknownView || y + box.yMax >= top - leeway && y + box.yMin <= bottom + leeway;
+                bool shown = unknownView || y + box.yMax >= lower - leeway && y + box.yMin <= upper + leeway;
                 // SetActive is called only on a change, so unchanged rows do no work on scroll.
                 if (row.activeSelf != shown) row.SetActive(shown);
             }
