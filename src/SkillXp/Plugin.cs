@@ -57,14 +57,14 @@ namespace SkillXp
         // A zero need gives 0% instead of a division by zero. E.g. 12 of 63 gives 19%.
         float percent = need > 0f ? Mathf.Clamp01(have / need) * 100f : 0f;
 
-        var level_text = Utils.FindChild(row.transform, "leveltext")?.GetComponent<TMP_Text>();
-        if (level_text != null)
+        var levelText = Utils.FindChild(row.transform, "leveltext")?.GetComponent<TMP_Text>();
+        if (levelText != null)
         {
           string tail = max ? "max"
               : _style.Value == Style.Percent ? $"{percent:0}%"
               : _style.Value == Style.AmountAndPercent ? $"{Amount(have, need)} ({percent:0}%)"
               : Amount(have, need);
-          level_text.text = $"{level}  <size=70%><color=#FFFFFFB3>{tail}</color></size>";
+          levelText.text = $"{level}  <size=70%><color=#FFFFFFB3>{tail}</color></size>";
         }
 
         if (_tooltip.Value)
