@@ -286,9 +286,9 @@ namespace StoreNearbyPlus
     {
       if (gui.m_stackAllButton == null)
         return;
-      Transform box = gui.m_stackAllButton.transform.parent;
+      Transform parent = gui.m_stackAllButton.transform.parent;
       var go = new GameObject("FentetorStoreNearbyCheckbox", typeof(RectTransform));
-      go.transform.SetParent(box, false);
+      go.transform.SetParent(parent, false);
       _box = (RectTransform)go.transform;
 
       var frameGo = new GameObject("Background", typeof(RectTransform));
@@ -339,12 +339,12 @@ namespace StoreNearbyPlus
       if (_box == null || gui.m_stackAllButton == null)
         return;
       var button = (RectTransform)gui.m_stackAllButton.transform;
-      var box = (RectTransform)_box.parent;
+      var parent = (RectTransform)_box.parent;
       Vector3[] corners = new Vector3[4];
       button.GetWorldCorners(corners);
       // Takes the midpoint of the button's left edge (bottom-left and top-left corners) in the
       // parent's space.
-      Vector3 center = box.InverseTransformPoint((corners[0] + corners[1]) * 0.5f);
+      Vector3 center = parent.InverseTransformPoint((corners[0] + corners[1]) * 0.5f);
       float size = _size.Value;
       _box.anchorMin = _box.anchorMax = _box.pivot = new Vector2(0.5f, 0.5f);
       _box.sizeDelta = new Vector2(size, size);
@@ -378,7 +378,7 @@ namespace StoreNearbyPlus
         name = "FentetorStoreTick",
         filterMode = FilterMode.Bilinear
       };
-      var px = new Vector2(6f, 16f);
+      var left = new Vector2(6f, 16f);
       var mid = new Vector2(13f, 8.5f);
       var top = new Vector2(26.5f, 25f);
       var pixels = new Color32[32 * 32];
@@ -386,7 +386,7 @@ namespace StoreNearbyPlus
         for (int x = 0; x < 32; x++)
         {
           var p = new Vector2(x + 0.5f, y + 0.5f);
-          float d = Mathf.Min(SegmentDistance(p, px, mid), SegmentDistance(p, mid, top));
+          float d = Mathf.Min(SegmentDistance(p, left, mid), SegmentDistance(p, mid, top));
           // Fully opaque within 1.6 pixels of the stroke, fading out at 2.6 pixels.
           float alpha = Mathf.Clamp01(2.6f - d); // a thick, soft stroke
           pixels[y * 32 + x] = new Color32(255, 255, 255, (byte)(alpha * 255f));
