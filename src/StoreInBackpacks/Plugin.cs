@@ -862,8 +862,8 @@ namespace StoreInBackpacks
                 // Magic counts only for equipable items. Unidentified items count either way.
                 // Protected items are never loot, and any reflection error means not loot.
                 bool magic = item.IsEquipable() && (bool)_isMagic.Invoke(null, new object[] { item });
-                bool cursed = _isUnidentified != null && (bool)_isUnidentified.Invoke(null, new object[] { item });
-                if (!magic && !cursed)
+                bool unidentified = _isUnidentified != null && (bool)_isUnidentified.Invoke(null, new object[] { item });
+                if (!magic && !unidentified)
                 {
                     return false;
                 }
