@@ -44,8 +44,8 @@ namespace ChestWindowFit
                 return;
             foreach (var element in __instance.m_elements)
             {
-                var chip = element == null ? null : element.transform.Find("binding");
-                var key = chip == null ? null : chip.GetComponent<TMP_Text>();
+                var binding = element == null ? null : element.transform.Find("binding");
+                var key = binding == null ? null : binding.GetComponent<TMP_Text>();
                 if (key != null && key.enabled)
                     key.enabled = false;
             }
@@ -53,33 +53,33 @@ namespace ChestWindowFit
 
         void LateUpdate()
         {
-            var group = InventoryGui.instance;
+            var gui = InventoryGui.instance;
             // While ChestCheckbox.Closing holds, this frame leaves sizes and positions as they
             // are.
-            if (group != null && InventoryGui.IsVisible() && ChestCheckbox.Closing(group))
+            if (gui != null && InventoryGui.IsVisible() && ChestCheckbox.Closing(gui))
                 return;
 
-            if (group == null || !InventoryGui.IsVisible() || group.m_currentContainer == null
-                || group.m_container == null || group.m_containerGrid == null || group.m_containerGrid.m_gridRoot == null)
+            if (gui == null || !InventoryGui.IsVisible() || gui.m_currentContainer == null
+                || gui.m_container == null || gui.m_containerGrid == null || gui.m_containerGrid.m_gridRoot == null)
             {
                 Grow(0.0f);
                 return;
             }
             // When the panel changes, the old one is restored through the old references before
             // the new one is taken.
-            if (_panel != group.m_container)
+            if (_panel != gui.m_container)
             {
                 Grow(0.0f);
-                _panel = group.m_container;
-                _bar = group.m_containerGrid.m_scrollbar != null ? group.m_containerGrid.m_scrollbar.transform as RectTransform : null;
+                _panel = gui.m_container;
+                _bar = gui.m_containerGrid.m_scrollbar != null ? gui.m_containerGrid.m_scrollbar.transform as RectTransform : null;
             }
-            _root = group.m_containerGrid.m_gridRoot;
+            _root = gui.m_containerGrid.m_gridRoot;
             // Rows times element spacing: for example, 8 rows at 70 give 560.
-            _slots = group.m_currentContainer.GetInventory().GetHeight() * group.m_containerGrid.m_elementSpace;
+            _slots = gui.m_currentContainer.GetInventory().GetHeight() * gui.m_containerGrid.m_elementSpace;
 
             // Subtracting what was already added gives the game's own grid height, so growth
             // doesn't compound. For example, 560 rows in a 500 window give extra 62.
-            float window = ((RectTransform)group.m_containerGrid.transform).rect.height - _grown;
+            float window = ((RectTransform)gui.m_containerGrid.transform).rect.height - _grown;
             float extra = Mathf.Max(0.0f, _slots - window + Spare);
             // The room below is measured only when growing.
             float room = extra > 0.0f ? RoomBelow() : -1.0f;
