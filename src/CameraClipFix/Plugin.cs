@@ -48,15 +48,15 @@ public class Plugin : FentetorModule
         // a clear start casts the sphere; a start inside something casts a ray and keeps the near clip distance off the hit
         if (!Physics.CheckSphere(from, gap, mask, QueryTriggerInteraction.Ignore))
         {
-            if (!Physics.SphereCast(from, gap, dir, out var span, dist, mask, QueryTriggerInteraction.Ignore)) return;
+            if (!Physics.SphereCast(from, gap, dir, out var hit, dist, mask, QueryTriggerInteraction.Ignore)) return;
             // The sphere's centre stops at the hit, so the camera keeps the gap from the surface.
-            pos = from + dir * span.distance;
+            pos = from + dir * hit.distance;
         }
         else
         {
-            if (!Physics.Raycast(from, dir, out var span, dist, mask, QueryTriggerInteraction.Ignore)) return;
+            if (!Physics.Raycast(from, dir, out var hit, dist, mask, QueryTriggerInteraction.Ignore)) return;
             // Pulled back by the near clip distance, and never past the start point.
-            pos = from + dir * Mathf.Max(0f, span.distance - __instance.m_nearClipPlaneMin);
+            pos = from + dir * Mathf.Max(0f, hit.distance - __instance.m_nearClipPlaneMin);
         }
 
         // Near clipping follows the moved position, measured from the offset eye.
