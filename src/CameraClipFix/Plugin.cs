@@ -32,7 +32,7 @@ public class Plugin : FentetorModule
         // A distance of zero or less is first person, with nothing to keep clear.
         if (player == null || player.InIntro() || __instance.m_distance <= 0f) return;
 
-        var mask = (int)__instance.m_blockCameraMask;
+        var mask = __instance.m_blockCameraMask;
         var gap = _gap.Value;                       // the size of the sphere
         var eye = __instance.GetOffsetedEyePos();
         var from = eye;                             // the player's own eye when the offset eye is already inside something
