@@ -152,7 +152,6 @@ namespace BackpackStoreNearby
 
         private static void Patch(Harmony harmony)
         {
-            var button = AccessTools.TypeByName("LocalCraftFromStoragePrime.DepositButton");
             var action = AccessTools.TypeByName("LocalCraftFromStoragePrime.DepositAction");
 
             harmony.Patch(_refreshVisibility, postfix: Hook("RefreshVisibilityPostfix"));
@@ -316,14 +315,14 @@ namespace BackpackStoreNearby
             // Only items the primary rejected are reconsidered, and only in the top row,
             // unequipped and not quest items, in a marked operation.
             if (__result || item?.m_shared == null || item.m_gridPos.y != 0 || item.m_equipped ||
-                item.m_shared.m_questItem || !BackpackOperations.TryGetValue(__instance, out var marker))
+                item.m_shared.m_questItem || !BackpackOperations.TryGetValue(__instance, out _))
                 return;
             var policy = _policy.GetValue(__instance);
             var identities = _identities.GetValue(__instance) as IDictionary;
             if (policy == null || identities == null || !identities.Contains(item)) return;
             // Decide gets the item's identity, false and null; the first tuple field is the
             // action, and action 0 means store.
-            var decision = _decide.Invoke(policy, new[] { identities[item], (object)false, null });
+            var decision = _decide.Invoke(policy, new[] { identities[item], false, null });
             var action = decision.GetType().GetField("Item1").GetValue(decision);
             __result = Convert.ToInt32(action) == 0;
         }
